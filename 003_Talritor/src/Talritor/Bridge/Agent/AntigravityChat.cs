@@ -1,6 +1,6 @@
 namespace Talritor.Bridge.Agent;
 
-using ModelGateway;
+using static ModelGateway;
 
 /// <summary>Private dual-model chats. One model drafts and the other reviews.</summary>
 internal sealed class AntigravityChat(

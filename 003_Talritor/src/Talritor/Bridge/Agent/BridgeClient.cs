@@ -5,7 +5,6 @@ using System.Text.Json;
 using System.Text.Json.Nodes;
 using System.Security.Cryptography;
 using System.Text;
-using Talritor.Bridge.Core;
 
 namespace Talritor.Bridge.Agent;
 
@@ -89,7 +88,7 @@ public sealed class BridgeClient(LocalState state, Action<string, object?> emit)
     public async Task<object> EnableHello(string password)
     {
         RequireUnlocked();
-        var publicKey = await Hello.PublicKey(state.Settings.DeviceId, createIfMissing: true);
+        var publicKey = await Hello.PublicKey(state.Settings.DeviceId, create: true);
         var challenge = await Api<ChallengeView>("POST", "/v1/unlock/challenge", new { deviceId = state.Settings.DeviceId });
         // The biometric key's hash is appended to the challenge text, so both the device signature
         // and the biometric signature cover that specific key.

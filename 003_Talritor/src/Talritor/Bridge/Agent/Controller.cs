@@ -72,7 +72,7 @@ public sealed class Controller
             {
                 // Usage is refreshed only for the two account events named here, and only while
                 // unlocked. Other account/ notifications are dropped without being broadcast.
-                if (bridge.Unlocked && Str(m, "method", "") is "account/updated" or "account/rateLimits/updated") _ = usage.Refresh();
+                if (bridge.Unlocked && Str(m, "method", "") is "account/updated" or "account/rateLimits/updated") _ = usage.Refresh(true);
                 return;
             }
             if (m.TryGetProperty("params", out var parameters))
@@ -252,7 +252,7 @@ public sealed class Controller
                     throw new InvalidOperationException("控制端无需登录本机 Codex，请在被控端登录。");
                 return await StartCodexLogin();
             case "usage.current":
-                return await usage.Refresh();
+                return await usage.Refresh(false);
             case "usage.bind":
                 if (state.Settings.DeviceRole != "host")
                     throw new InvalidOperationException("请在被控端绑定 Codex 用量账号。");

@@ -40,7 +40,7 @@ public sealed class RemoteControl(LocalState state, BridgeClient bridge, Action<
         pending[id] = new Pending(pair.PeerId, pair.Id, done);
         try
         {
-            await bridge.Send(target, new { type = "rpc.request", requestId = id, method, @params = parameters }, authenticate: false);
+            await bridge.Send(target, new { type = "rpc.request", requestId = id, method, @params = parameters }, quiet: false);
             // Registration happens before the send so that a fast reply finds its entry; the
             // three-minute wait ends in TimeoutException, reported as not resent.
             return await done.Task.WaitAsync(TimeSpan.FromMinutes(3));

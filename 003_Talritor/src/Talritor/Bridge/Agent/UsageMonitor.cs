@@ -1,4 +1,3 @@
-using Talritor.Bridge.Core;
 using System.Diagnostics;
 using System.Text.Json;
 
