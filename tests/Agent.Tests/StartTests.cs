@@ -3,7 +3,6 @@ using Agent.Tests.Harness;
 
 namespace Agent.Tests;
 
-[Collection("pipe")]
 public class StartTests
 {
     [Fact]
