@@ -342,12 +342,12 @@ internal sealed class TextCollaboration(string stateDirectory) {
             throw new InvalidOperationException("The selected collaborators are absent from the live provider catalogs.");
         }
         var options = choices.Select(choice => new {
-            id = choice.Id,
+            label = choice.Id,
             description = (choice.Provider == LocalAntigravity ? "Antigravity / " + choice.Name : choice.Provider.Preset ?? choice.Provider.Endpoint ?? "")
-        }).Append(new { id = "由主模型处理", description = "不向第三方发送这项材料。" }).ToArray();
+        }).Append(new { label = "由主模型处理", description = "不向第三方发送这项材料。" }).ToArray();
         var questions = jobs.Select((job, i) => new {
-                questionId = $"work-{i}",
-                label = Roles[job.Role],
+                id = $"work-{i}",
+                header = Roles[job.Role],
                 question = "请选择接收下列完整材料的模型，或交回主模型处理。\n\n" + job.Brief,
                 options
         }).ToArray();
