@@ -93,7 +93,7 @@ public static class McpPhone
                             context = Environment.GetEnvironmentVariable("TALRITOR_CODEX_QUESTION_CONTEXT") ?? "",
                             questions = arguments.GetProperty("questions")});
                         else arguments = JsonSerializer.SerializeToElement(new {
-                            git_context = Environment.GetEnvironmentVariable("TALRITOR_CODEX_QUESTION_CONTEXT") ?? "",
+                            context = Environment.GetEnvironmentVariable("TALRITOR_CODEX_QUESTION_CONTEXT") ?? "",
                             arguments});
                         // Timeouts match how long each action may block: about 32 minutes for
                         // collaboration, 30 for a user question and about 3 for a phone operation.
@@ -122,7 +122,7 @@ public static class McpPhone
         using var reader = new StreamReader(pipe, Encoding.UTF8, false, 4096, true);
         // Each call opens its own connection, so the fixed id 1 cannot collide with another
         // request.
-        await writer.WriteLineAsync(JsonSerializer.Serialize(new { id = 1, method, arguments }, Json));
+        await writer.WriteLineAsync(JsonSerializer.Serialize(new { id = 1, method, @params = arguments }, Json));
         using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(seconds));
         string? line;
         while ((line = await reader.ReadLineAsync(timeout.Token)) != null)
