@@ -15,7 +15,8 @@ static class Provider
         app.MapPost("/v1/chat/completions", (HttpRequest request, JsonElement body) =>
         {
             if (Key == "" || request.Headers.Authorization != "Bearer " + Key) return Error(401, "invalid_api_key", "Incorrect API key provided.", false);
-            var limit = Number(body, "max_completion_tokens") ?? Number(body, "max_tokens") ?? 4096;
+            // Like most OpenAI-compatible providers it reads max_tokens and ignores other fields.
+            var limit = Number(body, "max_tokens") ?? 4096;
             if (Read(body, "", out var model, out var messages) is { } problem) return Error(400, "invalid_request_error", problem, false);
             var (prompt, text, output) = Reply(messages, limit);
             return Results.Json(new

@@ -63,14 +63,17 @@ public static class Services
         return sandbox;
     }
 
+    /// <summary>Configures the agent for the services: relay, stubs/bin/codex, the sandbox's workspace.</summary>
+    public static Task<JsonElement> Configure(this AgentProcess agent) =>
+        agent.Call("configure", new { relay = Relay, codexPath = CodexPath, workspace = agent.Sandbox.Workspace });
+
     /// <summary>
-    /// Configures the agent for the services (relay, stubs/bin/codex, the sandbox's workspace) and
-    /// binds it with the password, then waits until its relay WebSocket is connected. Returns the
-    /// bind's answer (the agent's local status).
+    /// Configures the agent and binds it with the password, then waits until its relay WebSocket is
+    /// connected. Returns the bind's answer (the agent's local status).
     /// </summary>
     public static async Task<JsonElement> Bind(this AgentProcess agent, string password = Password)
     {
-        await agent.Call("configure", new { relay = Relay, codexPath = CodexPath, workspace = agent.Sandbox.Workspace });
+        await agent.Configure();
         var status = await agent.Call("account.bind", new { password }, 120);
         await agent.Notification("state", state => state.GetProperty("connected").GetBoolean());
         return status;
