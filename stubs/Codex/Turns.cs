@@ -7,6 +7,7 @@
 //   mcp <tool>: <json>          tools/call on the thread's talritor_phone MCP server (phone_tool asks
 //                               mcpServer/elicitation/request first)
 //   wait: <seconds>             the turn stays in progress that long (turn/steer adds lines, turn/interrupt stops it)
+// A turn without directives completes before the reply to turn/start (or thread/queue/start) is sent.
 using System.Collections.Concurrent;
 using System.Diagnostics;
 using System.Text;
@@ -20,6 +21,7 @@ sealed partial class Server
     sealed record TurnRun(JsonObject Thread, JsonObject Turn, CancellationTokenSource Cancel, ConcurrentQueue<JsonArray> Steers, JsonArray Input);
     readonly Dictionary<string, TurnRun> running = new(StringComparer.Ordinal);
     Action? afterReply;
+    static readonly Regex Directive = new(@"^(run|edit|ask|phone|wait|mcp ([\w-]+)):\s*(.*)$", RegexOptions.Singleline);
 
     JsonObject StartTurn(JsonObject p)
     {
@@ -50,9 +52,13 @@ sealed partial class Server
             run = new(t, turn, new CancellationTokenSource(), new(), input);
             running[Str(t, "id")] = run;
         }
+        var reply = run.Turn.DeepClone().AsObject();
+        // A turn of plain lines needs neither the client nor time: like any quick turn it has
+        // completed before the reply that started it goes out.
         if (now) _ = Task.Run(() => RunTurn(run));
+        else if (!Lines(input).Any(l => Directive.IsMatch(l.Trim()))) RunTurn(run).GetAwaiter().GetResult();
         else afterReply += () => _ = Task.Run(() => RunTurn(run));
-        return run.Turn.DeepClone().AsObject();
+        return reply;
     }
 
     JsonObject Steer(JsonObject p)
@@ -220,7 +226,7 @@ sealed partial class Server
     async Task<string?> Step(TurnRun run, string line)
     {
         if (line.Length == 0) return null;
-        var m = Regex.Match(line, @"^(run|edit|ask|phone|wait|mcp ([\w-]+)):\s*(.*)$", RegexOptions.Singleline);
+        var m = Directive.Match(line);
         if (!m.Success) return "echo: " + line;
         var rest = m.Groups[3].Value;
         var cancel = run.Cancel.Token;
