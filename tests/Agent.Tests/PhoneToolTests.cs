@@ -59,4 +59,45 @@ public class PhoneToolTests
         // collaborate reaches collaboration.run with the thread's turn; no models are chosen here.
         Assert.Equal(("Select collaboration models for this conversation first.", true), await mcp.Tool("collaborate", new { jobs = new[] { new { role = "review", brief = "Check it." } } }));
     }
+
+    static string Ask(string id) => "mcp ask_user: " + JsonSerializer.Serialize(new { questions = new[] { new { id, header = "Pick", question = "Which " + id + "?", options = new[] { new { label = "Red", description = "warm" } } } } });
+    static Func<JsonElement, bool> Asked(string id) => q => q.GetProperty("params").GetProperty("questions")[0].GetProperty("id").GetString() == id;
+    static Func<JsonElement, bool> Approval(string operation) => a => a.GetProperty("request").GetProperty("params").GetProperty("_meta").GetProperty("tool_params").GetProperty("operation").GetString() == operation;
+
+    [Fact]
+    public async Task CodexTurnsAskTheUserAndThePhoneThroughMcp()
+    {
+        using var sandbox = new Sandbox();
+        await using var agent = await Services.Unlocked(sandbox, pipe: true);
+        await using var phone = await Phone.Pair(agent);
+        var thread = (await agent.Call("codex.rpc", new { method = "thread/start", @params = new { } })).GetProperty("thread").GetProperty("id").GetString()!;
+        var lines = string.Join("\n", Ask("colour"), Ask("size"), """mcp phone_tool: {"operation":"list"}""", """mcp phone_tool: {"operation":"shell","command":"touch refused"}""");
+        await agent.Call("codex.rpc", new { method = "turn/start", @params = new { threadId = thread, text = lines } });
+
+        // ask_user reaches the local client and the phone; question.reply answers it, a skip ends the next.
+        var colour = await agent.Notification("codex.question", Asked("colour"));
+        Assert.Equal(colour.GetProperty("requestId").GetString(), (await phone.Message("codex.question")).GetProperty("requestId").GetString());
+        await agent.Call("question.reply", new { requestId = colour.GetProperty("requestId").GetString(), answers = new { colour = new { answers = new[] { "Red" } } } });
+        var size = await agent.Notification("codex.question", Asked("size"));
+        await agent.Call("question.reply", new { requestId = size.GetProperty("requestId").GetString(), cancel = true });
+
+        // Each phone_tool call waits for the user's approval of Codex's elicitation.
+        var list = await agent.Notification("codex.approval", Approval("list"));
+        await agent.Call("approval.reply", new { requestId = list.GetProperty("requestId").GetString(), decision = "accept" });
+        var shell = await agent.Notification("codex.approval", Approval("shell"));
+        await agent.Call("approval.reply", new { requestId = shell.GetProperty("requestId").GetString(), decision = "decline" });
+        var said = (await agent.Notification("codex.event", e => Event(e, "item/completed", "agentMessage"))).GetProperty("params").GetProperty("item").GetProperty("text").GetString()!.Split('\n');
+        Assert.Equal("""ask_user returned: {"answers":{"colour":{"answers":["Red"]}}}""", said[0]);
+        Assert.Equal("""ask_user returned: {"answers":{}}""", said[1]);
+        Assert.StartsWith("phone_tool returned: {", said[2]);
+        Assert.Equal("phone_tool declined", said[3]);
+        Assert.False(File.Exists(Path.Combine(phone.Folder, "refused")));
+
+        // The end of the turn ends a question still open.
+        await agent.Call("codex.rpc", new { method = "turn/start", @params = new { threadId = thread, text = Ask("late") } });
+        var late = (await agent.Notification("codex.question", Asked("late"))).GetProperty("requestId").GetString();
+        await agent.Call("codex.rpc", new { method = "turn/interrupt", @params = new { threadId = thread } });
+        await agent.Notification("codex.question.resolved", r => r.GetProperty("requestId").GetString() == late);
+        Assert.Equal(0, (await agent.Call("question.list")).GetArrayLength());
+    }
 }
