@@ -1,4 +1,6 @@
 using System.Text.Json;
+using System.Text.Json.Nodes;
+using Talritor.Bridge;
 using Agent.Tests.Harness;
 
 namespace Agent.Tests;
@@ -80,5 +82,91 @@ public class CodexTests
         Assert.Equal(4, (await agent.Rpc("thread/turns/list", new { threadId = thread })).GetProperty("data").GetArrayLength());
         var items = (await agent.Rpc("thread/items/list", new { threadId = thread, turnId = turn })).GetProperty("data");
         Assert.Equal(["userMessage", "agentMessage"], items.EnumerateArray().Select(x => x.GetProperty("type").GetString()));
+    }
+
+    [Fact]
+    public async Task CommandAndFileApprovalsAreAcceptedOrDeclined()
+    {
+        using var sandbox = new Sandbox();
+        await using var agent = await Services.Unlocked(sandbox);
+        var turn = await agent.Send(await agent.NewThread(), "run: echo approved\nrun: echo declined\nedit: notes/plan.txt step one");
+        foreach (var (command, decision) in new[] { ("echo approved", "accept"), ("echo declined", "decline"), ("", "accept") })
+        {
+            var prompt = await agent.Notification("codex.approval", a => a.GetProperty("request").GetProperty("params").TryGetProperty("command", out var c) ? c.GetString() == command : command == "");
+            var id = prompt.GetProperty("requestId").GetString();
+            Assert.Contains((await agent.Call("approval.list")).EnumerateArray(), a => a.GetProperty("requestId").GetString() == id);
+            Assert.False((await agent.Call("approval.reply", new { requestId = id, decision })).TryGetProperty("expired", out _));
+        }
+        Assert.Equal("ran echo approved (exit 0):\napproved\ncommand declined: echo declined\nwrote notes/plan.txt (9 bytes)", Codex.Reply(await agent.Completed(turn)));
+        Assert.Equal("step one\n", File.ReadAllText(Path.Combine(sandbox.Workspace, "notes", "plan.txt")));
+        Assert.Empty((await agent.Call("approval.list")).EnumerateArray());
+    }
+
+    [Fact]
+    public async Task CodexQuestionsAreAnsweredOrSkipped()
+    {
+        using var sandbox = new Sandbox();
+        await using var agent = await Services.Unlocked(sandbox);
+        var turn = await agent.Send(await agent.NewThread(), "ask: Which color?|Red|Blue\nask: Ship it?");
+        foreach (var (question, answers) in new[] { ("Which color?", (object)new { q1 = new { answers = new[] { "Blue" } } }), ("Ship it?", new { }) })
+        {
+            var prompt = await agent.Notification("codex.question", q => q.GetProperty("params").GetProperty("questions")[0].GetProperty("question").GetString() == question);
+            var id = prompt.GetProperty("requestId").GetString();
+            Assert.Contains((await agent.Call("question.list")).EnumerateArray(), q => q.GetProperty("requestId").GetString() == id);
+            await agent.Call("question.reply", new { requestId = id, answers, cancel = question == "Ship it?" });
+        }
+        Assert.Equal("answer: Blue\nquestion skipped: Ship it?", Codex.Reply(await agent.Completed(turn)));
+    }
+
+    [Fact]
+    public async Task CodexLoginCompletesInTheBrowser()
+    {
+        using var sandbox = new Sandbox();
+        await using var agent = await Services.Unlocked(sandbox);
+        Assert.True((await agent.Call("codex.login")).GetProperty("started").GetBoolean());
+        var usage = await agent.Notification("usage.updated", u => u.GetProperty("available").GetBoolean());
+        Assert.Equal(Environment.UserName.ToLowerInvariant() + "@example.com", usage.GetProperty("snapshot").GetProperty("email").GetString());
+    }
+
+    [Fact]
+    public async Task UnknownApprovalsAnswerExpiredAndFinishedTurnsStayInactive()
+    {
+        using var sandbox = new Sandbox();
+        await using var agent = await Services.Unlocked(sandbox);
+        Assert.True((await agent.Call("approval.reply", new { requestId = "999", decision = "accept" })).GetProperty("expired").GetBoolean());
+        var thread = await agent.NewThread();
+        // The stand-in completes a turn of plain text before it answers turn/start.
+        await agent.Send(thread, "hello");
+        Assert.Equal("", (await agent.Rpc("connect/turn/state", new { threadId = thread })).GetProperty("turnId").GetString());
+        Assert.Equal(0, (await agent.Call("status")).GetProperty("activeTurns").GetInt32());
+    }
+
+    [Fact]
+    public void ApprovalsExpireAfterThreeMinutes()
+    {
+        var now = 1_000L;
+        var inbox = new ApprovalInbox(() => now);
+        inbox.Add(JsonDocument.Parse("""{"id":7,"method":"item/commandExecution/requestApproval","params":{"threadId":"t"}}""").RootElement);
+        now += 179;
+        Assert.Single(inbox.List());
+        now += 1;
+        Assert.Empty(inbox.List());
+        Assert.Equal("7", Assert.Single(inbox.Expired()).RequestId);
+    }
+
+    [Fact]
+    public void ConversationOrderPutsPinnedFirstThenLatestActivity()
+    {
+        var clock = 5_000L;
+        var order = new ConversationOrder(Path.Combine(Directory.CreateTempSubdirectory("talritor-order-").FullName, "order.json"), () => clock);
+        JsonObject[] rows = [new() { ["id"] = "a", ["recencyAt"] = 3 }, new() { ["id"] = "b", ["recencyAt"] = 4 }, new() { ["id"] = "pinned", ["recencyAt"] = 1 }];
+        string[] Order() => [.. order.Apply(rows).Select(x => x["id"]!.GetValue<string>())];
+        order.Pin("pinned", true);
+        Assert.Equal(["pinned", "b", "a"], Order());
+        clock = 10_000;
+        order.Touch("a");
+        Assert.Equal(["pinned", "a", "b"], Order());
+        order.Pin("pinned", false);
+        Assert.Equal(["a", "b", "pinned"], Order());
     }
 }
