@@ -7,8 +7,7 @@ namespace Agent.Tests;
 public class PhoneToolTests
 {
     static string Base64(string text) => Convert.ToBase64String(Encoding.UTF8.GetBytes(text));
-    static bool Event(JsonElement e, string method, string itemType) =>
-        e.GetProperty("method").GetString() == method && e.GetProperty("params").TryGetProperty("item", out var item) && item.GetProperty("type").GetString() == itemType;
+    static Func<JsonElement, bool> Item(string type) => p => p.GetProperty("item").GetProperty("type").GetString() == type;
 
     [Fact]
     public async Task PhoneToolRunsOnThePairedPhone()
@@ -29,9 +28,9 @@ public class PhoneToolTests
         Assert.True(edited.GetProperty("success").GetBoolean());
 
         // Codex asks for phone_tool as a tool call of its own.
-        var thread = (await agent.Call("codex.rpc", new { method = "thread/start", @params = new { } })).GetProperty("thread").GetProperty("id").GetString();
-        await agent.Call("codex.rpc", new { method = "turn/start", @params = new { threadId = thread, text = """phone: {"operation":"shell","command":"cat notes.txt"}""" } });
-        var call = (await agent.Notification("codex.event", e => Event(e, "item/completed", "dynamicToolCall"))).GetProperty("params").GetProperty("item");
+        var thread = await agent.NewThread();
+        await agent.Send(thread, """phone: {"operation":"shell","command":"cat notes.txt"}""");
+        var call = (await agent.Event("item/completed", Item("dynamicToolCall"))).GetProperty("item");
         Assert.Equal("completed", call.GetProperty("status").GetString());
         Assert.Contains("edited", call.GetProperty("contentItems")[0].GetProperty("text").GetString());
     }
@@ -42,8 +41,8 @@ public class PhoneToolTests
         using var sandbox = new Sandbox();
         await using var agent = await Services.Unlocked(sandbox, pipe: true);
         await using var phone = await Phone.Pair(agent);
-        var thread = (await agent.Call("codex.rpc", new { method = "thread/start", @params = new { } })).GetProperty("thread").GetProperty("id").GetString()!;
-        await agent.Call("codex.rpc", new { method = "turn/start", @params = new { threadId = thread, text = "wait: 60" } });
+        var thread = await agent.NewThread();
+        await agent.Send(thread, "wait: 60");
         using var mcp = new Mcp(sandbox, Mcp.Context(sandbox, thread));
 
         var initialized = (await mcp.Call("initialize", new { protocolVersion = "2025-06-18", capabilities = new { }, clientInfo = new { name = "client", version = "1" } })).GetProperty("result");
@@ -70,9 +69,9 @@ public class PhoneToolTests
         using var sandbox = new Sandbox();
         await using var agent = await Services.Unlocked(sandbox, pipe: true);
         await using var phone = await Phone.Pair(agent);
-        var thread = (await agent.Call("codex.rpc", new { method = "thread/start", @params = new { } })).GetProperty("thread").GetProperty("id").GetString()!;
+        var thread = await agent.NewThread();
         var lines = string.Join("\n", Ask("colour"), Ask("size"), """mcp phone_tool: {"operation":"list"}""", """mcp phone_tool: {"operation":"shell","command":"touch refused"}""");
-        await agent.Call("codex.rpc", new { method = "turn/start", @params = new { threadId = thread, text = lines } });
+        await agent.Send(thread, lines);
 
         // ask_user reaches the local client and the phone; question.reply answers it, a skip ends the next.
         var colour = await agent.Notification("codex.question", Asked("colour"));
@@ -86,7 +85,7 @@ public class PhoneToolTests
         await agent.Call("approval.reply", new { requestId = list.GetProperty("requestId").GetString(), decision = "accept" });
         var shell = await agent.Notification("codex.approval", Approval("shell"));
         await agent.Call("approval.reply", new { requestId = shell.GetProperty("requestId").GetString(), decision = "decline" });
-        var said = (await agent.Notification("codex.event", e => Event(e, "item/completed", "agentMessage"))).GetProperty("params").GetProperty("item").GetProperty("text").GetString()!.Split('\n');
+        var said = (await agent.Event("item/completed", Item("agentMessage"))).GetProperty("item").GetProperty("text").GetString()!.Split('\n');
         Assert.Equal("""ask_user returned: {"answers":{"colour":{"answers":["Red"]}}}""", said[0]);
         Assert.Equal("""ask_user returned: {"answers":{}}""", said[1]);
         Assert.StartsWith("phone_tool returned: {", said[2]);
@@ -94,9 +93,9 @@ public class PhoneToolTests
         Assert.False(File.Exists(Path.Combine(phone.Folder, "refused")));
 
         // The end of the turn ends a question still open.
-        await agent.Call("codex.rpc", new { method = "turn/start", @params = new { threadId = thread, text = Ask("late") } });
+        await agent.Send(thread, Ask("late"));
         var late = (await agent.Notification("codex.question", Asked("late"))).GetProperty("requestId").GetString();
-        await agent.Call("codex.rpc", new { method = "turn/interrupt", @params = new { threadId = thread } });
+        await agent.Rpc("turn/interrupt", new { threadId = thread });
         await agent.Notification("codex.question.resolved", r => r.GetProperty("requestId").GetString() == late);
         Assert.Equal(0, (await agent.Call("question.list")).GetArrayLength());
     }
