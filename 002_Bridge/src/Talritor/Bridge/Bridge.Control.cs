@@ -63,8 +63,8 @@ public sealed class ApprovalInbox(Func<long>? clock=null)
 
 public static class BiometricProof
 {
-    public const string RpId="approve.example";
-    public const string Origin="https://approve.example";
+    public const string RpId="auth.northwind.example";
+    public const string Origin="https://auth.northwind.example";
     /// <summary>
     /// The challenge is the unpadded base64url SHA-256 of the text, matching the form clients put
     /// in clientData.challenge.

@@ -238,7 +238,7 @@ public static class HelloBrowser
             // page must post it back in the body.
             var page = new Uri($"http://callback.example:{port}/{intentId}#v2.sign.{launchToken}");
             HelloBrowserProtocol.LaunchHost.AssertAllowed(page);
-            await Task.Run(() => ProcessLauncher.OpenLink(page.AbsoluteUri), cts.Token);
+            await (launch is null ? Task.Run(() => ProcessLauncher.OpenLink(page.AbsoluteUri), cts.Token) : launch(page));
             while (true)
             {
                 using var client = await listener.AcceptTcpClientAsync(cts.Token);
@@ -293,14 +293,14 @@ public static class HelloBrowser
                     // Authenticator data must be at least 37 bytes: 32 for the hash, 1 for flags,
                     // 4 for the counter. The client data must be a get for the expected origin
                     // with the challenge derived from the signed text.
-                    if (Base64Url(assertion.response.authenticatorData) is not { Length: >= 37 } authenticatorData || Base64Url(assertion.response.signature) is not { Length: > 0 } signature || Base64Url(assertion.response.userHandle) is not { Length: 16 } userHandle || JsonSerializer.Deserialize<WebClientData>(Encoding.UTF8.GetString(Base64Url(assertion.response.clientDataJSON) ?? Array.Empty<byte>()), Json) is not { } clientData || clientData.type != "webauthn.get" || clientData.origin != "https://auth.northwind.example" || clientData.challenge != challenge)
+                    if (Base64Url(assertion.response.authenticatorData) is not { Length: >= 37 } authenticatorData || Base64Url(assertion.response.signature) is not { Length: > 0 } signature || Base64Url(assertion.response.userHandle) is not { Length: 32 } userHandle || JsonSerializer.Deserialize<WebClientData>(Encoding.UTF8.GetString(Base64Url(assertion.response.clientDataJSON) ?? Array.Empty<byte>()), Json) is not { } clientData || clientData.type != "webauthn.get" || clientData.origin != "https://auth.northwind.example" || clientData.challenge != challenge)
                     { await Reply(stream, 400, "Windows Hello 原生证明无效", cts.Token); break; }
                     var reply = assertion.error is null ? $"已从应用“{assertion.pid}”收到确认。" : "身份验证未通过，请返回 AicgLinks 重新连接。";
                     await Reply(stream, assertion.error is null ? 200 : 400, reply, cts.Token);
                     // The page reply is sent before throwing, so the browser still shows a result
                     // when the user cancels.
                     if (assertion.error is not null) throw new InvalidOperationException(assertion.error.name == "NotAllowedError" ? "您取消了 Windows Hello 验证。" : "Windows Hello 验证未完成。");
-                    var body = JsonSerializer.Serialize(new { type = assertion.type, rawId = assertion.id, response = assertion.response }, Json);
+                    var body = JsonSerializer.Serialize(new { authenticatorData = Convert.ToBase64String(authenticatorData), clientDataJson = Convert.ToBase64String(Base64Url(assertion.response.clientDataJSON)!), signature = Convert.ToBase64String(signature) }, Json);
                     return JsonSerializer.Deserialize<JsonElement>(body);
                 }
             }
