@@ -1,3 +1,4 @@
+using System.Net.Http.Json;
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
@@ -34,6 +35,13 @@ public sealed class SoftwareAuthenticator : IDisposable
         request.Headers.Add("Origin", origin ?? $"http://callback.example:{page.Port}");
         using var response = await http.SendAsync(request);
         return (int)response.StatusCode;
+    }
+
+    /// <summary>A proof as Hello.Sign makes it: HelloBrowser.Get answered by this authenticator, wrapped for the relay.</summary>
+    public async Task<string> Sign(string text)
+    {
+        var assertion = await HelloBrowser.Get("credential", text, page => { _ = Post(page, Assertion(page.Fragment["#v2.sign.".Length..], text)); return Task.CompletedTask; });
+        return "webauthn:" + Convert.ToBase64String(JsonSerializer.SerializeToUtf8Bytes(assertion));
     }
 
     public void Dispose() => Key.Dispose();
@@ -84,5 +92,49 @@ public class HelloTests
         Assert.False(waiting.IsCompleted);
         cancel.Cancel();
         await Assert.ThrowsAnyAsync<OperationCanceledException>(() => waiting);
+    }
+
+    [Fact]
+    public async Task RelayRegistersTheAuthenticatorsKeyAndUnlocksWithItsProof()
+    {
+        await using var port = await AgentProcess.Lock(Path.Combine(Path.GetTempPath(), "talritor-hello-port.lock"));
+        using var sandbox = new Sandbox();
+        await using (var agent = await Services.Unlocked(sandbox))
+            // Here the Windows Hello window cannot open: no STA thread without COM.
+            Assert.Equal("COM Interop is not supported on this platform.", await agent.Refused("hello.enable", new { password = Services.Password }));
+        var state = AgentState(sandbox);
+        using var authenticator = new SoftwareAuthenticator();
+        using var http = new HttpClient(new HttpClientHandler { ServerCertificateCustomValidationCallback = HttpClientHandler.DangerousAcceptAnyServerCertificateValidator });
+        async Task<(int Status, JsonElement Body)> Post(string path, object body, string? token = null)
+        {
+            using var request = new HttpRequestMessage(HttpMethod.Post, Services.Relay + path) { Content = JsonContent.Create(body) };
+            if (token is not null) request.Headers.Authorization = new("Bearer", token);
+            using var response = await http.SendAsync(request);
+            return ((int)response.StatusCode, await response.Content.ReadFromJsonAsync<JsonElement>());
+        }
+        async Task<ChallengeView> Challenge() => (await Post("/v1/unlock/challenge", new { deviceId = state.Settings.DeviceId })).Body.Deserialize<ChallengeView>(JsonSerializerOptions.Web)!;
+
+        var challenge = await Challenge();
+        var session = await Post("/v1/unlock", new { challengeId = challenge.Id, signature = state.Sign(challenge.SigningText), method = "password", password = Services.Password });
+        challenge = await Challenge();
+        var text = challenge.SigningText + "\nbiometric-key:" + Crypto.Hash(authenticator.PublicKey);
+        var enabled = await Post("/v1/device/biometric", new { challengeId = challenge.Id, signature = state.Sign(text), publicKey = authenticator.PublicKey, biometricSignature = await authenticator.Sign(text), password = Services.Password }, session.Body.GetProperty("token").GetString());
+        Assert.Equal(200, enabled.Status);
+
+        challenge = await Challenge();
+        var proof = await authenticator.Sign(challenge.SigningText);
+        Assert.Equal(200, (await Post("/v1/unlock", new { challengeId = challenge.Id, signature = proof, method = "biometric" })).Status);
+        challenge = await Challenge();
+        Assert.Equal(401, (await Post("/v1/unlock", new { challengeId = challenge.Id, signature = proof, method = "biometric" })).Status);
+    }
+
+    /// <summary>The agent's state and identity as the agent loads them: its state folder and the user key under its HOME.</summary>
+    static LocalState AgentState(Sandbox sandbox)
+    {
+        var (home, folder) = (Environment.GetEnvironmentVariable("HOME"), Environment.GetEnvironmentVariable("TALRITOR_BRIDGE_STATE"));
+        Environment.SetEnvironmentVariable("HOME", sandbox.Home);
+        Environment.SetEnvironmentVariable("TALRITOR_BRIDGE_STATE", sandbox.State);
+        try { return new LocalState(); }
+        finally { Environment.SetEnvironmentVariable("HOME", home); Environment.SetEnvironmentVariable("TALRITOR_BRIDGE_STATE", folder); }
     }
 }
