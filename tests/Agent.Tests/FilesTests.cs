@@ -65,14 +65,14 @@ public class FilesTests
         using var sandbox = new Sandbox();
         await using var agent = await Services.Unlocked(sandbox);
         byte[] png = [137, 80, 78, 71, 13, 10, 26, 10, 0, 0, 0, 13, 73, 72, 68, 82];
-        var threadId = (await agent.Call("codex.rpc", new { method = "thread/start", @params = new { } })).GetProperty("thread").GetProperty("id").GetString();
-        await agent.Call("codex.rpc", new { method = "turn/start", @params = new { threadId, text = "see attached", attachments = new[]
+        var threadId = await agent.NewThread();
+        await agent.Rpc("turn/start", new { threadId, text = "see attached", attachments = new[]
         {
             new { name = "shot.txt", mime = "image/png", contentBase64 = Convert.ToBase64String(png) },
             new { name = "C:\\notes\\todo.md", mime = "text/markdown", contentBase64 = Convert.ToBase64String("- one"u8) }
-        } } });
+        } });
 
-        var items = await agent.Call("codex.rpc", new { method = "thread/items/list", @params = new { threadId } });
+        var items = await agent.Rpc("thread/items/list", new { threadId });
         var input = items.GetProperty("data").EnumerateArray().Single(x => x.GetProperty("type").GetString() == "userMessage").GetProperty("content").EnumerateArray().ToArray();
         var id = Convert.ToHexStringLower(SHA256.HashData(png)) + ".png";
         Assert.Equal(["text", "text", "localImage", "text"], input.Select(x => x.GetProperty("type").GetString()));
@@ -91,10 +91,9 @@ public class FilesTests
         await using var agent = await Services.Unlocked(sandbox);
         async Task<string> Instructions()
         {
-            var thread = (await agent.Call("codex.rpc", new { method = "thread/start", @params = new { } })).GetProperty("thread");
-            var rollout = await agent.Call("codex.rpc", new { method = "thread/read", @params = new { threadId = thread.GetProperty("id").GetString() } });
-            var meta = JsonDocument.Parse(File.ReadLines(rollout.GetProperty("thread").GetProperty("path").GetString()!).First()).RootElement;
-            return meta.GetProperty("payload").GetProperty("instructions").GetString()!;
+            // The thread's rollout opens with the session's instructions as Codex received them.
+            var rollout = (await agent.Rpc("thread/start")).GetProperty("thread").GetProperty("path").GetString()!;
+            return JsonDocument.Parse(File.ReadLines(rollout).First()).RootElement.GetProperty("payload").GetProperty("instructions").GetString()!;
         }
         Assert.DoesNotContain("User-configured general guidance", await Instructions());
         Assert.Equal("Answer in French.", (await agent.Call("guidance.save", new { text = "  Answer in French.\n" })).GetProperty("text").GetString());

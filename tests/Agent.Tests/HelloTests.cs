@@ -58,6 +58,7 @@ public class HelloTests
         var text = "unlock " + Guid.NewGuid();
         var statuses = new List<int>();
         Uri? launched = null;
+        Task? answered = null;
         async Task Answer(Uri page)
         {
             var token = page.Fragment["#v2.sign.".Length..];
@@ -66,7 +67,8 @@ public class HelloTests
             statuses.Add(await SoftwareAuthenticator.Post(page, authenticator.Assertion(token, "other text")));
             statuses.Add(await SoftwareAuthenticator.Post(page, authenticator.Assertion(token, text)));
         }
-        var proof = await HelloBrowser.Get("credential", text, page => { launched = page; _ = Answer(page); return Task.CompletedTask; }, cancel.Token);
+        var proof = await HelloBrowser.Get("credential", text, page => { launched = page; answered = Answer(page); return Task.CompletedTask; }, cancel.Token);
+        await answered!;
         Assert.Equal([403, 403, 400, 200], statuses);
         // Accepted once: the page is gone after the answer.
         await Assert.ThrowsAsync<HttpRequestException>(() => SoftwareAuthenticator.Post(launched!, authenticator.Assertion("", text)));
