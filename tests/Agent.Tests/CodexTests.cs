@@ -123,8 +123,7 @@ public class CodexTests
     {
         using var sandbox = new Sandbox();
         await using var agent = await Services.Unlocked(sandbox);
-        Assert.True((await agent.Call("codex.login")).GetProperty("started").GetBoolean());
-        var usage = await agent.Notification("usage.updated", u => u.GetProperty("available").GetBoolean());
+        var usage = await agent.LogIn();
         Assert.Equal(Environment.UserName.ToLowerInvariant() + "@example.com", usage.GetProperty("snapshot").GetProperty("email").GetString());
     }
 

@@ -31,4 +31,11 @@ public static class Codex
     /// <summary>A completed turn's reply text.</summary>
     public static string Reply(JsonElement turn) =>
         string.Join("\n", turn.GetProperty("items").EnumerateArray().Where(x => x.GetProperty("type").GetString() == "agentMessage").Select(x => x.GetProperty("text").GetString()));
+
+    /// <summary>Logs in to Codex through codex.login and the browser; returns the first usage view it brings.</summary>
+    public static async Task<JsonElement> LogIn(this AgentProcess agent)
+    {
+        await agent.Call("codex.login");
+        return await agent.Notification("usage.updated", u => u.GetProperty("available").GetBoolean());
+    }
 }
