@@ -72,7 +72,10 @@ public class CodexTests
         turn = await agent.Send(thread, "wait: 60");
         await agent.Rpc("turn/interrupt", new { threadId = thread });
         Assert.Equal("interrupted", (await agent.Completed(turn)).GetProperty("status").GetString());
-        Assert.Equal("", (await agent.Rpc("connect/turn/state", new { threadId = thread })).GetProperty("turnId").GetString());
+        // Clients get the event before the agent's own handler has ended the turn.
+        var state = "";
+        for (var tries = 0; tries < 50 && (state = (await agent.Rpc("connect/turn/state", new { threadId = thread })).GetProperty("turnId").GetString()) != ""; tries++) await Task.Delay(100);
+        Assert.Equal("", state);
 
         await agent.Rpc("thread/queue/add", new { threadId = thread, text = "first", clientUserMessageId = "m2" });
         await agent.Rpc("thread/queue/add", new { threadId = thread, text = "second", clientUserMessageId = "m3" });
