@@ -76,7 +76,7 @@ public sealed class RemoteControl(LocalState state, BridgeClient bridge, Action<
         // Returning true marks the message as handled, so events from a non-target peer or while
         // locked are dropped, not passed on.
         if (!bridge.Unlocked || peer.PeerId != state.Settings.TargetDeviceId || peer.PeerRole != "host") return true;
-        if (type == "codex.event" && message.TryGetProperty("payload", out var payload)) emit("codex.event", payload.Clone());
+        if (type == "codex.event" && message.TryGetProperty("message", out var payload)) emit("codex.event", payload.Clone());
         else if (type is "codex.approval" or "codex.approval.resolved" or "codex.question" or "codex.question.resolved" or "conversation.order") emit(type!, message.Clone());
         return true;
     }
