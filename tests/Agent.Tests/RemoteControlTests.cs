@@ -55,27 +55,24 @@ public class RemoteControlTests
     public async Task ThreadAndTurnStartedFromTheControllerRunOnTheHostAndTheirEventsComeBack()
     {
         await using var pcs = await TwoPcs.Paired();
-        var thread = (await pcs.Controller.Call("codex.rpc", new { method = "thread/start", @params = new { } })).GetProperty("thread").GetProperty("id").GetString();
-        var turn = await pcs.Controller.Call("codex.rpc", new { method = "turn/start", @params = new { threadId = thread, text = "hello host" } });
-        Assert.False(string.IsNullOrEmpty(turn.GetProperty("turn").GetProperty("id").GetString()));
-        var completed = await pcs.Controller.Notification("codex.event", e => e.GetProperty("method").GetString() == "turn/completed");
-        Assert.Equal(thread, completed.GetProperty("params").GetProperty("threadId").GetString());
+        var thread = await pcs.Controller.NewThread();
+        var turn = await pcs.Controller.Send(thread, "hello host");
+        Assert.Equal("echo: hello host", Codex.Reply(await pcs.Controller.Completed(turn)));
         await pcs.Controller.Notification("conversation.order", o => o.GetProperty("threadId").GetString() == thread);
-        await pcs.Host.Notification("conversation.remote", r => r.GetProperty("operation").GetString() == "turn/start");
+        await pcs.Host.Notification("conversation.remote", r => r.GetProperty("operation").GetString() == "turn/start" && r.GetProperty("turnId").GetString() == turn);
     }
 
     [Fact]
     public async Task ControllerAnswersAnApprovalOfTheHost()
     {
         await using var pcs = await TwoPcs.Paired();
-        var thread = (await pcs.Controller.Call("codex.rpc", new { method = "thread/start", @params = new { } })).GetProperty("thread").GetProperty("id").GetString();
-        await pcs.Controller.Call("codex.rpc", new { method = "turn/start", @params = new { threadId = thread, text = "run: echo approved > ran.txt" } });
+        var turn = await pcs.Controller.Send(await pcs.Controller.NewThread(), "run: echo approved > ran.txt");
         var approval = await pcs.Controller.Notification("codex.approval");
         var requestId = approval.GetProperty("requestId").GetString();
         Assert.Contains((await pcs.Controller.Call("approval.list")).EnumerateArray(), a => a.GetProperty("requestId").GetString() == requestId);
         await pcs.Controller.Call("approval.reply", new { requestId, decision = "accept" });
         await pcs.Controller.Notification("codex.approval.resolved", r => r.GetProperty("requestId").GetString() == requestId);
-        await pcs.Controller.Notification("codex.event", e => e.GetProperty("method").GetString() == "turn/completed");
+        await pcs.Controller.Completed(turn);
         Assert.Equal("approved", File.ReadAllText(Path.Combine(pcs.Host.Sandbox.Workspace, "ran.txt")).Trim());
     }
 
