@@ -83,6 +83,11 @@ public class RemoteControlTests
         File.WriteAllText(Path.Combine(pcs.Host.Sandbox.Workspace, "notes.txt"), "from the host");
         var read = await pcs.Controller.Call("files.read", new { path = "notes.txt" });
         Assert.Equal("from the host", System.Text.Encoding.UTF8.GetString(read.GetProperty("dataBase64").GetBytesFromBase64()));
+        // An image sent from the controller is kept on the host, so it is read back from there.
+        byte[] png = [137, 80, 78, 71, 13, 10, 26, 10, 1, 2, 3];
+        var id = Convert.ToHexStringLower(System.Security.Cryptography.SHA256.HashData(png)) + ".png";
+        File.WriteAllBytes(Path.Combine(Directory.CreateDirectory(Path.Combine(pcs.Host.Sandbox.State, "attachments")).FullName, id), png);
+        Assert.Equal(png, (await pcs.Controller.Call("attachments.read", new { id })).GetProperty("dataBase64").GetBytesFromBase64());
     }
 
     [Fact]

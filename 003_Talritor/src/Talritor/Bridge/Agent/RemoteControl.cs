@@ -86,7 +86,7 @@ public sealed class RemoteControl(LocalState state, BridgeClient bridge, Action<
         "guidance.read", "guidance.save",
         "collaboration.read", "collaboration.save",
         "antigravity.models", "antigravity.chat.send", "antigravity.chat.read", "antigravity.chat.cancel",
-        "codex.rpc", "approval.list", "approval.reply", "question.list", "question.reply", "files.list", "files.read", "files.write", "usage.current"
+        "codex.rpc", "approval.list", "approval.reply", "question.list", "question.reply", "files.list", "files.read", "files.write", "attachments.read", "usage.current"
     ];
 
     private sealed record Pending(string Peer, string Pair, TaskCompletionSource<JsonElement> Done);
