@@ -83,10 +83,13 @@ sealed partial class Server
     {
         var id = Str(t, "id");
         var view = new JsonObject();
-        foreach (var name in new[] { "id", "name", "preview", "cwd", "createdAt", "updatedAt", "recencyAt", "archived", "modelProvider", "model", "path", "forkedFromId" })
-            view[name] = t[name]?.DeepClone();
-        lock (gate) view["status"] = new JsonObject { ["type"] = !loaded.ContainsKey(id) ? "notLoaded" : running.ContainsKey(id) ? "active" : "idle" };
-        if (turns) view["turns"] = t["turns"]!.DeepClone();
+        lock (gate)
+        {
+            foreach (var name in new[] { "id", "name", "preview", "cwd", "createdAt", "updatedAt", "recencyAt", "archived", "modelProvider", "model", "path", "forkedFromId" })
+                view[name] = t[name]?.DeepClone();
+            view["status"] = new JsonObject { ["type"] = !loaded.ContainsKey(id) ? "notLoaded" : running.ContainsKey(id) ? "active" : "idle" };
+            if (turns) view["turns"] = t["turns"]!.DeepClone();
+        }
         return view;
     }
 
@@ -131,7 +134,12 @@ sealed partial class Server
 
     JsonObject StartThread(JsonObject p) => Opened(NewThread(p, null), false);
 
-    JsonObject ForkThread(JsonObject p) => Opened(NewThread(p, Get(Id(p)).DeepClone().AsObject()), p["excludeTurns"]?.GetValue<bool>() != true);
+    JsonObject ForkThread(JsonObject p)
+    {
+        JsonObject source;
+        lock (gate) source = Get(Id(p)).DeepClone().AsObject();
+        return Opened(NewThread(p, source), p["excludeTurns"]?.GetValue<bool>() != true);
+    }
 
     JsonObject ResumeThread(JsonObject p)
     {
@@ -171,19 +179,19 @@ sealed partial class Server
             .Where(t => providers.Count == 0 || providers.Contains(Str(t, "modelProvider")))
             .Where(t => Str(p, "cwd") is not { Length: > 0 } cwd || Str(t, "cwd") == cwd)
             .OrderBy(t => t[key]!.GetValue<long>()).ThenBy(t => Str(t, "id"), StringComparer.Ordinal).Select(t => (JsonNode)View(t));
-        return Page(Str(p, "sortDirection") == "asc" ? rows : rows.Reverse(), p);
+        lock (gate) return Page(Str(p, "sortDirection") == "asc" ? rows : rows.Reverse(), p);
     }
 
     JsonObject ListTurns(JsonObject p)
     {
         var turns = Get(Id(p))["turns"]!.AsArray().Select(x => x!);
-        return Page(Str(p, "sortDirection") == "asc" ? turns : turns.Reverse(), p);
+        lock (gate) return Page(Str(p, "sortDirection") == "asc" ? turns : turns.Reverse(), p);
     }
 
     JsonObject ListItems(JsonObject p)
     {
         var turn = Str(p, "turnId");
-        return Page(Get(Id(p))["turns"]!.AsArray().Where(x => turn == "" || Str(x, "id") == turn).SelectMany(x => x!["items"]!.AsArray().Select(i => i!)), p);
+        lock (gate) return Page(Get(Id(p))["turns"]!.AsArray().Where(x => turn == "" || Str(x, "id") == turn).SelectMany(x => x!["items"]!.AsArray().Select(i => i!)), p);
     }
 
     void RequireIdle(string id)
@@ -246,7 +254,7 @@ sealed partial class Server
         return new JsonObject { ["message"] = message.DeepClone() };
     }
 
-    JsonObject QueueList(JsonObject p) => new() { ["data"] = Get(Id(p))["queue"]!.DeepClone() };
+    JsonObject QueueList(JsonObject p) { lock (gate) return new() { ["data"] = Get(Id(p))["queue"]!.DeepClone() }; }
 
     JsonObject TakeQueued(JsonObject t, string messageId)
     {

@@ -217,10 +217,13 @@ sealed partial class Server
             ["input_tokens"] = before + current, ["cached_input_tokens"] = t["turns"]!.AsArray().Count > 1 ? before : 0,
             ["output_tokens"] = output, ["reasoning_output_tokens"] = reasoning, ["total_tokens"] = before + current + output
         };
-        var total = t["tokenTotals"] as JsonObject ?? new JsonObject();
-        foreach (var (name, value) in last) total[name] = (total[name]?.GetValue<long>() ?? 0) + value!.GetValue<long>();
-        t["tokenTotals"] = total;
-        return new JsonObject { ["total_token_usage"] = total.DeepClone(), ["last_token_usage"] = last, ["model_context_window"] = 272000 };
+        lock (gate)
+        {
+            var total = t["tokenTotals"] as JsonObject ?? new JsonObject();
+            foreach (var (name, value) in last) total[name] = (total[name]?.GetValue<long>() ?? 0) + value!.GetValue<long>();
+            t["tokenTotals"] = total;
+            return new JsonObject { ["total_token_usage"] = total.DeepClone(), ["last_token_usage"] = last, ["model_context_window"] = 272000 };
+        }
     }
 
     async Task<string?> Step(TurnRun run, string line)
