@@ -96,6 +96,8 @@ public sealed class BridgeLoop(Func<BridgeSettings, CancellationToken, BridgeEng
                 show(running.Status);
             }
             catch (Exception fault) when (!cancel.IsCancellationRequested) { failed?.Invoke(fault); }
+            // A fault once the loop is cancelled ends it, as the cancellation does.
+            catch (Exception) { break; }
             // Cancellation during the wait ends the loop; a fault in the reading above does not.
             try { await wait(notAnswered >= QuietAfter ? QuietEvery : TimeSpan.FromSeconds(1), cancel); }
             catch (OperationCanceledException) { break; }

@@ -102,7 +102,7 @@ public sealed class ServerClient(
         await Call("PATCH", $"/api/bridge/gigs/{gigId}/plays/{Uri.EscapeDataString(eventId)}",
             body: new JsonObject { ["hidden"] = hidden });
 
-    /// <summary>The one place a call to the server is made — the key offered as a bearer only when there is one, the body sent only with one, and an answer that failed at the transport read as not-reachable.</summary>
+    /// <summary>The one place a call to the server is made — the key offered as a bearer only when there is one, the body sent only with one, and an answer that failed at the transport read as not-reachable unless the caller cancelled.</summary>
     internal static async Task<(byte[] Data, int Status)> AskServer(
         Uri baseUrl, string method, string path, string? key, IReadOnlyList<(string, string)> query,
         JsonObject? body, IHttpTransport transport, string? agent = null, CancellationToken cancel = default)
@@ -124,7 +124,7 @@ public sealed class ServerClient(
             var answer = await transport.SendAsync(new(method, new Uri(url), all, body is null ? null : Encoding.UTF8.GetBytes(body.ToJsonString()), Timeout), cancel);
             return (answer.Body, answer.Status);
         }
-        catch (Exception) { throw ServerException.Unavailable; }
+        catch (Exception) when (!cancel.IsCancellationRequested) { throw ServerException.Unavailable; }
     }
 
     /// <summary>Ends the selected gig with <c>POST /api/bridge/gigs/{id}/end</c> and an empty body.</summary>

@@ -249,7 +249,7 @@ public static class StageLinQ
             value = default;
             // The bounds check keeps every read inside the message; a short or truncated message
             // makes the caller return null instead of throwing.
-            if (n < 0 || at + n > data.Length) return false;
+            if (n < 0 || n > data.Length - at) return false;
             value = data.AsSpan(at, n);
             at += n;
             return true;

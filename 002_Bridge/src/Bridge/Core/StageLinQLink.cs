@@ -28,7 +28,8 @@ public sealed class StageLinQLink(ushort port = 51337,
         // network.
         udp.Client.Bind(new IPEndPoint(IPAddress.Any, port));
         // The announcement repeats until stopped, so devices keep seeing the bridge; an empty announcement is not sent.
-        var announcing = announcement.Length == 0 ? Task.CompletedTask : AnnounceAsync(udp, announcement, cancel);
+        using var announced = CancellationTokenSource.CreateLinkedTokenSource(cancel);
+        var announcing = announcement.Length == 0 ? Task.CompletedTask : AnnounceAsync(udp, announcement, announced.Token);
         try
         {
             while (!cancel.IsCancellationRequested)
@@ -42,8 +43,9 @@ public sealed class StageLinQLink(ushort port = 51337,
         catch (OperationCanceledException) when (cancel.IsCancellationRequested) { }
         finally
         {
-            // The announcer shares the token, so it stops with receiving; awaiting it keeps the
-            // socket alive until it has.
+            // The announcer is stopped with receiving, however receiving ended; awaiting it keeps
+            // the socket alive until it has.
+            announced.Cancel();
             try { await announcing; } catch (OperationCanceledException) { }
         }
     }

@@ -38,10 +38,10 @@ namespace Bridge.Core
             // must not be null, because its Length is read directly.
             bool paired = settings.Key.Length > 0;
             // The order is the order the dj is walked through: pairing first, then the source. The
-            // second step is always passed as not done, so the checklist never ticks it whatever
-            // the settings hold. Only pairing reflects the settings. The pairing step's title
-            // switches between the name to pair and whom it's paired as. Its hint about getting a
-            // code stays the same either way, so a paired dj still sees how to pair again.
+            // second step is done once the settings are complete, as the bridge then reads and
+            // sends. The pairing step's title switches between the name to pair and whom it's
+            // paired as. Its hint about getting a code stays the same either way, so a paired dj
+            // still sees how to pair again.
             return new[]
             {
                 new SetupStep(
@@ -50,7 +50,7 @@ namespace Bridge.Core
                     "Get a code in Playlist Tools: Gigs › Bridges › Pair a bridge. It works once, for 15 minutes."),
                 new SetupStep(
                     "Say what it reads",
-                    false,
+                    settings.IsComplete,
                     "VirtualDJ (its Network Control port and password), Mixxx, djay, the Spotify app, What’s Now Playing or Denon DJ: in Settings › Source."),
             };
         }
