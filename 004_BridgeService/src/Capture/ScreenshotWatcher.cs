@@ -132,9 +132,10 @@ public sealed class ScreenshotWatcher : IDisposable
     /// Replaces the entire watch list. Persists the new list to disk and
     /// reconfigures active FileSystemWatchers - paths dropped get their watcher
     /// torn down; new paths get one. Empty input falls back to the auto-detected
-    /// default so the watcher never goes idle.
+    /// default so the watcher never goes idle. Returns false when the new list
+    /// could not be persisted; it still applies until the service restarts.
     /// </summary>
-    public void SetPaths(IEnumerable<string> newPaths)
+    public bool SetPaths(IEnumerable<string> newPaths)
     {
         // Blank entries are dropped, whitespace is trimmed, and duplicates are removed ignoring
         // case, keeping the first spelling. Example: [" D:\Shots ", "d:\shots", ""] becomes
@@ -152,13 +153,14 @@ public sealed class ScreenshotWatcher : IDisposable
         }
 
         IReadOnlyList<string> final;
+        bool saved;
         lock (_lock)
         {
             _paths.Clear();
             _paths.AddRange(normalised);
-            // Save logs and swallows its own errors, so the in-memory list changes even when the
-            // disk write fails.
-            _pathStore.Save(normalised);
+            // Save logs its own errors and returns false, so the in-memory list changes even when
+            // the disk write fails.
+            saved = _pathStore.Save(normalised);
 
             // While stopped, only the list and the store change. Watchers for the new list are
             // built on the next Start.
@@ -189,6 +191,7 @@ public sealed class ScreenshotWatcher : IDisposable
         // Raised with a copy after the lock is released, so handlers never run while _lock is
         // held.
         OnPathsChanged?.Invoke(final);
+        return saved;
     }
 
     private void StartWatcherFor(string path)
@@ -229,7 +232,16 @@ public sealed class ScreenshotWatcher : IDisposable
         // that vanishes is dropped by the File.Exists check in CheckStability.
         watcher.Created += OnFileCreated;
         watcher.Changed += OnFileChanged;
-        watcher.EnableRaisingEvents = true;
+        try
+        {
+            watcher.EnableRaisingEvents = true;
+        }
+        catch (Exception ex)
+        {
+            watcher.Dispose();
+            _logger.LogWarning(ex, "Failed to start FileSystemWatcher for {Path} — skipping", path);
+            return;
+        }
         _watchers[path] = watcher;
         _logger.LogInformation("Started watcher for {Path}", path);
     }

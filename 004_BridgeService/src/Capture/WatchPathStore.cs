@@ -64,7 +64,8 @@ public sealed class WatchPathStore
         }
     }
 
-    public void Save(IReadOnlyList<string> paths)
+    /// <summary>Writes the list; returns false if it could not be persisted.</summary>
+    public bool Save(IReadOnlyList<string> paths)
     {
         lock (_ioLock)
         {
@@ -85,11 +86,13 @@ public sealed class WatchPathStore
                     JsonSerializer.Serialize(fs, doc, SerializerOptions);
                 File.Move(tmp, _filePath, overwrite: true);
                 _logger.LogInformation("Saved {Count} watch path(s) to {Path}", doc.Paths.Count, _filePath);
+                return true;
             }
             catch (Exception ex)
             {
-                // Errors are logged, not thrown, so callers cannot tell that the save failed.
+                // Errors are logged, not thrown; the false result tells callers the save failed.
                 _logger.LogError(ex, "Failed to write watch-paths.json");
+                return false;
             }
         }
     }

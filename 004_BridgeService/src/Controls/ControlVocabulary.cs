@@ -122,9 +122,9 @@ public class ControlVocabulary
         // Support wildcard patterns like "ap.*" or "be.eng.*"
         if (prefix.EndsWith("*"))
         {
-            // Trailing stars are removed, then a trailing dot, before the prefix match. For
-            // example, "be.eng.*" becomes "be.eng" and "ap*" becomes "ap".
-            var pattern = prefix.TrimEnd('*').TrimEnd('.');
+            // Trailing stars are removed before the prefix match, keeping any trailing dot. For
+            // example, "be.eng.*" becomes "be.eng." and "ap*" becomes "ap".
+            var pattern = prefix.TrimEnd('*');
             return _controls
                 .Where(kv => kv.Key.StartsWith(pattern, StringComparison.OrdinalIgnoreCase))
                 .Select(kv => (kv.Key, kv.Value));

@@ -33,7 +33,7 @@ public class RefuelTrigger : AcarsTrigger
     public override string Name => "Refuel";
     public override bool EmitsRawEvent => false;
 
-    protected override (bool condition, string? value, Dictionary<string, string>? data) EvaluateCondition(
+    protected override (bool Matched, string? ReportType, Dictionary<string, string>? Data) EvaluateCondition(
         SimConnectService.TelemetryState telemetry,
         SimConnectService.RadioState radio,
         FlightPhase phase)
