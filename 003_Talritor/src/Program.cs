@@ -75,6 +75,7 @@ static class Program
             using var reader = new StreamReader(stream, System.Text.Encoding.UTF8, false, 4096, true);
             using var writer = new StreamWriter(stream, new System.Text.UTF8Encoding(false), 4096, true) { AutoFlush = true };
             clients[id] = writer;
+            var requests = new List<Task>();
             try
             {
                 while (await reader.ReadLineAsync() is { } line)
@@ -87,8 +88,9 @@ static class Program
                     try { request = JsonSerializer.Deserialize<JsonElement>(line, json); }
                     catch (JsonException) { continue; }
                     // Each request runs on its own task, so replies can come back out of request
-                    // order; clients must match them by id.
-                    _ = Task.Run(async () =>
+                    // order; clients must match them by id. Those still running when the input
+                    // ends are awaited, so their replies are written before the writer goes.
+                    requests.Add(Task.Run(async () =>
                     {
                         try
                         {
@@ -105,12 +107,13 @@ static class Program
                             // a missing id is not silent.
                             await Write(writer, new { id = request.TryGetProperty("id", out var requestId) ? requestId : JsonSerializer.SerializeToElement(0), error = new { message = exception is OperationCanceledException ? "操作已取消。" : exception.Message } });
                         }
-                    });
+                    }));
                 }
             }
             finally
             {
                 clients.TryRemove(id, out _);
+                await Task.WhenAll(requests);
             }
         }
         if (args.Contains("--stdio"))
@@ -130,8 +133,14 @@ static class Program
         {
             // Up to 10 server instances can exist at once; CurrentUserOnly keeps other accounts
             // off the pipe.
-            var pipe = new NamedPipeServerStream(pipeName, PipeDirection.InOut, 10,
-                PipeTransmissionMode.Byte, PipeOptions.Asynchronous | PipeOptions.CurrentUserOnly);
+            // With all 10 taken the constructor throws; the loop waits for a client to leave.
+            NamedPipeServerStream pipe;
+            try
+            {
+                pipe = new NamedPipeServerStream(pipeName, PipeDirection.InOut, 10,
+                    PipeTransmissionMode.Byte, PipeOptions.Asynchronous | PipeOptions.CurrentUserOnly);
+            }
+            catch (IOException) { await Task.Delay(1000); continue; }
             await pipe.WaitForConnectionAsync();
             // Each connection is served on its own task so the loop can go straight back to
             // waiting for the next client.

@@ -52,10 +52,12 @@ public class UsageTests
         await using var agent = await Services.Unlocked(sandbox);
         await agent.LogIn();
         var before = (await Turns(agent, "gpt-5.4")).GetProperty("snapshot");
-        // The Codex sign-in expires: its limits can no longer be read.
+        // The Codex sign-in expires: its limits can no longer be read. Its account id now comes in
+        // capitals, which names the same account.
         var auth = Path.Combine(sandbox.CodexHome, "auth.json");
         var login = JsonNode.Parse(File.ReadAllText(auth))!;
         login["expires_at"] = 0;
+        login["account_id"] = login["account_id"]!.GetValue<string>().ToUpperInvariant();
         File.WriteAllText(auth, login.ToJsonString());
         var after = (await agent.Call("usage.bind")).GetProperty("snapshot");
         Assert.Equal("unavailable", after.GetProperty("quotaError").GetString());

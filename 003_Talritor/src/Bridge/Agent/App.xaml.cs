@@ -133,7 +133,8 @@ public partial class App : Application
             var streamInfo = GetResourceStream(resourceUri);
             if (streamInfo != null)
             {
-                return new System.Drawing.Icon(streamInfo.Stream);
+                using var stream = streamInfo.Stream;
+                return new System.Drawing.Icon(stream);
             }
         }
         catch (Exception ex)
@@ -410,6 +411,13 @@ public partial class App : Application
             {
                 _allowMobileMenuItem.IsChecked = true;
                 await _pipeClient.SetAllowLanAsync(true);
+            }
+            catch (Exception ex)
+            {
+                // LAN was never turned on, so the tick goes back while the echo is still
+                // suppressed.
+                Log.Warning(ex, "Failed to send SetAllowLan({Desired})", true);
+                _allowMobileMenuItem.IsChecked = false;
             }
             finally
             {

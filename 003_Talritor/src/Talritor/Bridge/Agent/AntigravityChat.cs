@@ -61,7 +61,7 @@ internal sealed class AntigravityChat(
                 if (chat.Model != model || chat.Reviewer != reviewer) { throw new InvalidOperationException("切换模型后请开启新对话。"); }
                 // A repeated request id returns the current snapshot without starting another run,
                 // so a resent Send is harmless.
-                if (chat.Snapshot.RequestId == requestId) { return chat.Snapshot; }
+                if (chat.Snapshot.RequestId == requestId) { return chat.Snapshot with { Draft = null, Review = null }; }
                 if (chat.Running is not null) { throw new InvalidOperationException("本轮仍在运行。"); }
             }
             var stop = new CancellationTokenSource();

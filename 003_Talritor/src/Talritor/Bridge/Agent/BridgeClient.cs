@@ -154,7 +154,8 @@ public sealed class BridgeClient(LocalState state, Action<string, object?> emit)
         ws.Options.SetRequestHeader("X-Bridge-Signature", state.Sign(challenge.SigningText));
         ws.Options.KeepAliveInterval = TimeSpan.FromSeconds(20);
         socket = ws;
-        await ws.ConnectAsync(new(state.Settings.Relay.Replace("https://", "wss://", StringComparison.Ordinal) + "/v1/ws"), ct);
+        try { await ws.ConnectAsync(new(state.Settings.Relay.Replace("https://", "wss://", StringComparison.Ordinal) + "/v1/ws"), ct); }
+        catch { ws.Dispose(); throw; }
         emit("state", Status());
         await Receive(ws, ct);
     }
@@ -236,7 +237,7 @@ public sealed class BridgeClient(LocalState state, Action<string, object?> emit)
         while (!ct.IsCancellationRequested && Unlocked)
         {
             try { await Connect(ct); }
-            catch (Exception exception) when (exception is HttpRequestException or WebSocketException or InvalidOperationException or OperationCanceledException)
+            catch (Exception exception)
             {
                 if (!ct.IsCancellationRequested) emit("connection.error", new { reason = exception.Message });
             }

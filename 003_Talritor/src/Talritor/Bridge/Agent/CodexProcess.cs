@@ -122,6 +122,7 @@ public sealed class CodexProcess
             // over from a replaced process just fails its own pending calls, so a restart is never
             // torn down by the old process exiting.
             if (ReferenceEquals(process, p)) { Stop(p); if (Stopped != null) await Stopped(); }
+            p.Dispose();
         }
     }
 

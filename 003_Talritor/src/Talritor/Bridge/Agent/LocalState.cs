@@ -46,14 +46,16 @@ public sealed class LocalState
     /// </summary>
     public void PinPeers(IEnumerable<PairView> peers)
     {
+        var keys = new Dictionary<string, string>(Settings.PeerKeys);
         foreach (var peer in peers)
         {
-            // Peers earlier in the same batch may already be updated in memory when this throws,
-            // but Save is skipped, so the file keeps the old pins.
-            if (Settings.PeerKeys.TryGetValue(peer.PeerId, out var trusted) && trusted != peer.PeerPublicKey)
+            // The batch is pinned in a copy, so when this throws neither memory nor the file keeps
+            // any of its peers.
+            if (keys.TryGetValue(peer.PeerId, out var trusted) && trusted != peer.PeerPublicKey)
                 throw new InvalidOperationException("已绑定设备的公钥发生变化，请核对并重新绑定。");
-            Settings.PeerKeys[peer.PeerId] = peer.PeerPublicKey;
+            keys[peer.PeerId] = peer.PeerPublicKey;
         }
+        Settings.PeerKeys = keys;
         Save();
     }
     public string PublicKey => Convert.ToBase64String(Identity.ExportSubjectPublicKeyInfo());

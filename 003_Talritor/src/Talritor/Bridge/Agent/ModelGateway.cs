@@ -173,7 +173,7 @@ internal static class ModelGateway
         throw new InvalidOperationException("Model list exceeded the pagination limit.");
     }
 
-    internal static async Task<object> Complete(Request request, string? suppliedKey = null)
+    internal static async Task<object> Complete(Request request, string? suppliedKey = null, CancellationToken cancellation = default)
     {
         var conn = Resolve(request.Preset, request.Protocol, request.Endpoint, request.KeyEnvironment, suppliedKey: suppliedKey);
         // MaxTokens must be 1..8192 and there must be 1..100 non-blank messages with known roles
@@ -199,7 +199,8 @@ internal static class ModelGateway
             body["max_tokens"] = request.MaxTokens;
         } else { body["messages"] = request.Messages; body[conn.Preset?.Id == "openai" ? "max_completion_tokens" : "max_tokens"] = request.MaxTokens; }
         message.Content = JsonContent.Create(body, options: Json);
-        using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(60));
+        using var timeout = CancellationTokenSource.CreateLinkedTokenSource(cancellation);
+        timeout.CancelAfter(TimeSpan.FromSeconds(60));
         using var response = await Client.SendAsync(message, HttpCompletionOption.ResponseHeadersRead, timeout.Token);
         if (response.StatusCode != HttpStatusCode.OK) throw new InvalidOperationException($"Provider returned HTTP {(int)response.StatusCode}.");
         using var doc = await ReadResponse(response, timeout.Token);

@@ -418,7 +418,7 @@ internal sealed class TextCollaboration(string stateDirectory) {
                     ],
                     2048
                 );
-                var answer = await ModelGateway.Complete(request, OpenKey(profile));
+                var answer = await ModelGateway.Complete(request, OpenKey(profile), exchange.Token);
                 return new Result(assignment.Job.Role, assignment.Choice.Id, answer, null);
             } catch (OperationCanceledException) when (exchange.IsCancellationRequested) {
                 return new Result(assignment.Job.Role, assignment.Choice.Id, null, "Antigravity CLI 请求已取消或超时。");

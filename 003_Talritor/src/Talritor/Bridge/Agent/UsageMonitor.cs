@@ -90,7 +90,7 @@ public sealed class UsageMonitor
             if (Identity(await codex.Call("account/read", new { refreshToken = false }, TimeSpan.FromSeconds(30))) != initial) { current = null; return View("Codex 登录账号已变化，请重新刷新。"); }
             var quotaIdentity = Text(limits, "accountId", initial);
             var routing = Text(Field(account, "workspaceRouting"), "chatgptAccountId");
-            if (!string.IsNullOrEmpty(routing) && !string.IsNullOrEmpty(quotaIdentity) && routing != quotaIdentity) { current = null; return View("账号与额度来源不一致，请重新刷新。"); }
+            if (!string.IsNullOrEmpty(routing) && !string.IsNullOrEmpty(quotaIdentity) && !string.Equals(routing.Trim(), quotaIdentity.Trim(), StringComparison.OrdinalIgnoreCase)) { current = null; return View("账号与额度来源不一致，请重新刷新。"); }
             // When the quota read failed, limits is default and quotaIdentity falls back to the
             // initial identity, which could hash to a different key than before; keeping the
             // previous key for the same identity stops a transient failure from turning into an
