@@ -53,10 +53,10 @@ public static class Logger
                     try
                     {
                         Console.Error.WriteLine(msg);
-                        var selfLogFile = Path.Combine(Path.GetTempPath(), appName);
-                        Directory.CreateDirectory(selfLogFile);
+                        var selfLogDirectory = Path.Combine(Path.GetTempPath(), appName);
+                        Directory.CreateDirectory(selfLogDirectory);
                         File.AppendAllText(
-                            Path.Combine(selfLogFile, "selflog.txt"),
+                            Path.Combine(selfLogDirectory, "selflog.txt"),
                             $"{DateTime.Now:yyyy-MM-dd HH:mm:ss} {msg}{Environment.NewLine}");
                     }
                     catch { }
