@@ -76,7 +76,7 @@ public sealed class DenonReader : IDeckReading, IDisposable
                 ended.Remove(gone);
             // Skipped: the bridge itself, devices not offering a connection, ones already followed
             // or recently ended, and any beyond eight.
-            if (stopped || device.Token.SequenceEqual(token) || !device.Connect || following.ContainsKey(key) || ended.ContainsKey(key) || following.Count >= 8)
+            if (stopped || device.Token.SequenceEqual(token) || !device.Connect || following.ContainsKey(key) || ended.ContainsKey(key) || following.Count >= StageLinQ.DevicesMax)
                 return;
             // Added before following starts, so a snapshot can include the device before its first
             // value arrives.

@@ -26,7 +26,7 @@ public sealed record DjayHistoryItem(string Id, string Title, string Artist, dou
         // The start time must be an 8-byte value behind mark 48.
         if (Bytes("startTime", 48, 8, ref b) is not { } startBytes) return null;
         // A mark that stands for deck 1, or a mark followed by the deck number.
-        int? deck = Type("deckNumber", ref b) is { } deckAt
+        int? deck = KeyAt("deckNumber", ref b) is { } deckAt
             ? b[deckAt - 1] == 45 ? 1 : (deckAt - 2 >= Start && b[deckAt - 2] == 15 ? (int?)b[deckAt - 1] : null)
             : null;
         // Duration may be written as a 4-byte single behind mark 19 or an 8-byte double behind
@@ -41,7 +41,7 @@ public sealed record DjayHistoryItem(string Id, string Title, string Artist, dou
     }
 
     /// <summary>Where a key's name is written — the value's own coding stands right before it.</summary>
-    private static int? Type(string key, ref byte[] b)
+    private static int? KeyAt(string key, ref byte[] b)
     {
         byte[] name = [8, .. Encoding.UTF8.GetBytes(key), 0];
         // Searched only past the first 16 bytes, so a key name is never matched inside the header.
@@ -52,7 +52,7 @@ public sealed record DjayHistoryItem(string Id, string Title, string Artist, dou
     /// <summary>A value written as text (a length mark, the text, an ending zero).</summary>
     private static string? Of(string key, ref byte[] b)
     {
-        if (Type(key, ref b) is not { } at || at - 2 < Start || b[at - 1] != 0) return null;
+        if (KeyAt(key, ref b) is not { } at || at - 2 < Start || b[at - 1] != 0) return null;
         var from = at - 2;
         while (from >= Start && b[from] != 8) from--;
         if (from < Start) return null;
@@ -63,7 +63,7 @@ public sealed record DjayHistoryItem(string Id, string Title, string Artist, dou
     /// <summary>The bytes of a value of the given size, where the mark before them is the given one.</summary>
     private static byte[]? Bytes(string key, byte tag, int size, ref byte[] b)
     {
-        if (Type(key, ref b) is not { } at || at - size - 1 < Start) return null;
+        if (KeyAt(key, ref b) is not { } at || at - size - 1 < Start) return null;
         var mark = at - size - 1;
         while (mark > at - 2 * size - 1 && (mark > Start && b[mark] == 0)) mark--;
         return b[mark] == tag ? b[(at - size)..at] : null;

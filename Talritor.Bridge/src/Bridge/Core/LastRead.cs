@@ -25,12 +25,12 @@ public sealed class LastRead<T>
                 return value;
             // The read runs under the lock: concurrent askers wait for one read instead of parsing
             // twice.
-            var read2 = read();
+            var fresh = read();
             // Stamps are taken before the read, so a write during it makes the next ask read
             // again.
             stamps = now;
-            value = read2;
-            return read2;
+            value = fresh;
+            return fresh;
         }
     }
 }

@@ -159,7 +159,7 @@ public sealed class ServerClient(
                 404 => throw (Parse(data) is { } j && j["error"] is JsonValue v && v.GetValueKind() == System.Text.Json.JsonValueKind.String
                         ? j["ended"] is JsonValue e && e.GetValueKind() == System.Text.Json.JsonValueKind.True
                             ? ServerException.GigEnded
-                            : (Exception)ServerException.GigGone
+                            : ServerException.GigGone
                         : ServerException.Unavailable),
                 _ => throw ServerException.Unavailable,
             };

@@ -86,7 +86,7 @@ public static class SettingsFile
         // The file holds the non-secret settings being written out whole; the two secrets are
         // never in it and only ever go where the system keeps them. The file goes first, and
         // the secrets are written even when it could not be.
-        Exception? secretsFailure = null;
+        Exception? fileFailure = null;
         try
         {
             // Creates the folder on a first save; a bare file name resolves against the working
@@ -102,17 +102,17 @@ public static class SettingsFile
         {
             // Held back rather than thrown, so the secrets below are still written when the file
             // was not.
-            secretsFailure = ex;
+            fileFailure = ex;
         }
 
         Secrets.Write(settings.Key, KeyAccount, credentials);
         Secrets.Write(settings.VdjPassword, PasswordAccount, credentials);
 
-        if (secretsFailure is not null)
+        if (fileFailure is not null)
         {
             // Thrown only after both secrets are written; a failure inside Secrets.Write itself
             // escapes at once and skips this.
-            throw new SettingsNotSavedException(secretsFailure);
+            throw new SettingsNotSavedException(fileFailure);
         }
     }
 

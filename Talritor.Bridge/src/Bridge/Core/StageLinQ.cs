@@ -184,8 +184,7 @@ public static class StageLinQ
         ];
         // The whole framed message, starting at the tag, is counted in the length prefix; the
         // prefix itself is not counted.
-        var n = bytes;
-        return [.. UInt((ulong)n.Count, 4), .. n];
+        return [.. UInt((ulong)bytes.Count, 4), .. bytes];
     }
 
 

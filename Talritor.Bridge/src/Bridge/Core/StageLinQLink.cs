@@ -5,7 +5,7 @@ using System.Net.Sockets;
 namespace Bridge.Core;
 
 /// <summary>The one channel StageLinQ goes out over — announce and find on UDP port 51337, follow everything else.</summary>
-public sealed class StageLinQLink(ushort port = 51337,
+public sealed class StageLinQLink(ushort port = StageLinQ.DiscoveryPort,
     Func<IEnumerable<string>>? targets = null) : IStageLinQNetwork
 {
     readonly Func<IEnumerable<string>> targets = targets ?? KeptBroadcastAddresses().Get;

@@ -34,8 +34,8 @@ public static partial class WindowsPackage
     {
         // Five digits are allowed by the pattern, so 99999 passes here and is caught by the range
         // check below.
-        var short_ = ShortVersion().Match(shortVersion);
-        if (!short_.Success)
+        var match = ShortVersion().Match(shortVersion);
+        if (!match.Success)
             throw new ArgumentException(
                 $"The bridge's version is two numbers, like 1.0: not {shortVersion}.",
                 nameof(shortVersion));
@@ -44,7 +44,7 @@ public static partial class WindowsPackage
             throw new ArgumentException(
                 $"A build is numbered 1 to {Largest}: not {build}.",
                 nameof(build));
-        foreach (var part in new[] { short_.Groups[1].Value, short_.Groups[2].Value })
+        foreach (var part in new[] { match.Groups[1].Value, match.Groups[2].Value })
         {
             if (int.Parse(part, CultureInfo.InvariantCulture) is var n && n > Largest)
                 throw new ArgumentException($"{shortVersion}: each number is at most {Largest}.",

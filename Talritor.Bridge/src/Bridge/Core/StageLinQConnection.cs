@@ -83,13 +83,13 @@ public static class StageLinQConnection
                 var size = await UInt(stream, cancel);
                 // Caps each message at 16 KiB before allocating, so a bad length prefix cannot
                 // force a huge buffer.
-                if (size > 16 * 1024)
+                if (size > MessageMax)
                     throw new StageLinQException(
                         $"{device.Name} sent a message of {size} bytes."
                     );
                 if (Value(await Read(stream, ToInt32(size), cancel)) is
-                        var (name, state1))
-                    value(name, state1);
+                        var (name, stateValue))
+                    value(name, stateValue);
             }
         }
         catch (OperationCanceledException) when (cancel.IsCancellationRequested)
@@ -206,7 +206,7 @@ public static class StageLinQConnection
     {
         var count = await Read(stream, 4, cancel);
         var length = BinaryPrimitives.ReadUInt32BigEndian(count);
-        if (length > 128)
+        if (length > ServiceNameMax)
             throw new StageLinQException(
                 $"A service's name of {length} bytes."
             );
