@@ -77,13 +77,13 @@ public static class UsagePricing
         if (large && tier is "fast" or "priority" && model is "gpt-5.4" or "gpt-5.5") return null;
         var context = large ? 2m : 1m;
         var outputMultiplier = large ? 1.5m : 1m;
-        var sol12 = model is "gpt-6.2-sol" or "gpt-6.2-astra";
+        var gpt62 = model is "gpt-6.2-sol" or "gpt-6.2-astra";
         var tierMultiplier = tier switch
         {
             "fast" or "priority" => rate.Fast,
             "batch" => .5m,
-            "flex" when !sol12 => .5m,
-            "ultrafast" when sol12 =>
+            "flex" when !gpt62 => .5m,
+            "ultrafast" when gpt62 =>
                 (observedAt ?? DateTimeOffset.UtcNow) < new DateTimeOffset(
                     2027, 3, 1, 8, 0, 0, TimeSpan.Zero)
                     ? 3m

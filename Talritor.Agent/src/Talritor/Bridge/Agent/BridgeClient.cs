@@ -346,7 +346,7 @@ public static class ChatInput
         {
             if (attachments.Count > 8) throw new InvalidOperationException("每条消息最多 8 个附件。");
             var total = 0;
-            var files = new List<(string n, string e, byte[] b, bool image)>();
+            var files = new List<(string name, string extension, byte[] bytes, bool image)>();
             foreach (var raw in attachments.OfType<JsonObject>())
             {
                 var encoded = raw["contentBase64"]?.GetValue<string>() ?? "";
@@ -390,7 +390,7 @@ public static class ChatInput
             {
                 // Files are named by the SHA-256 of their content, so identical attachments share
                 // one file and an existing file is reused without rewriting.
-                var path = Path.Combine(directory, Convert.ToHexStringLower(SHA256.HashData(f.b)) + f.e);
+                var path = Path.Combine(directory, Convert.ToHexStringLower(SHA256.HashData(f.bytes)) + f.extension);
                 // An existing reparse-point target is rejected rather than followed.
                 if (File.Exists(path) && File.GetAttributes(path).HasFlag(FileAttributes.ReparsePoint))
                     throw new InvalidOperationException("附件路径不能是链接。");
@@ -399,9 +399,9 @@ public static class ChatInput
                     // CreateNew fails instead of overwriting if another writer creates the same
                     // path after the existence check.
                     await using var stream = new FileStream(path, FileMode.CreateNew, FileAccess.Write, FileShare.None);
-                    await stream.WriteAsync(f.b);
+                    await stream.WriteAsync(f.bytes);
                 }
-                input.Add(new JsonObject { ["type"] = "text", ["text"] = "[用户附件] " + JsonSerializer.Serialize(new { name = f.n, path, bytes = f.b.Length }) });
+                input.Add(new JsonObject { ["type"] = "text", ["text"] = "[用户附件] " + JsonSerializer.Serialize(new { name = f.name, path, bytes = f.bytes.Length }) });
                 // An image gets both the descriptive text item and a localImage item that points
                 // at the same path.
                 if (f.image) input.Add(new JsonObject { ["type"] = "localImage", ["path"] = path });

@@ -11,10 +11,10 @@ namespace Talritor.Bridge.Agent;
 /// </summary>
 public sealed class CodexProcess
 {
-    public CodexProcess(Action<string, object> emit) => sr = emit;
+    public CodexProcess(Action<string, object> emit) => this.emit = emit;
 
     static readonly JsonSerializerOptions Json = new(JsonSerializerDefaults.Web) { MaxDepth = 128 };
-    Action<string, object> sr;
+    Action<string, object> emit;
     readonly SemaphoreSlim startGate = new(1, 1), write = new(1, 1);
     /// <summary>Owning child process and its correlated-response completion source.</summary>
     private sealed record Pending(Process Owner, TaskCompletionSource<JsonElement> Done);
@@ -101,17 +101,17 @@ public sealed class CodexProcess
                 // Messages with both id and method are requests from the child; the handler is
                 // started without being awaited so the read loop keeps draining output.
                 if (n.TryGetProperty("id", out _) && n.TryGetProperty("method", out _)) { if (Request != null) _ = Request(n.Clone()); continue; }
-                if (n.TryGetProperty("method", out var m2) && m2.ValueKind == JsonValueKind.String)
+                if (n.TryGetProperty("method", out var method) && method.ValueKind == JsonValueKind.String)
                 {
                     // Events whose method starts with "account/" are not emitted but still reach
                     // the Notification handler.
-                    if (!m2.GetString()!.StartsWith("account/", StringComparison.Ordinal)) sr("codex.event", n);
+                    if (!method.GetString()!.StartsWith("account/", StringComparison.Ordinal)) emit("codex.event", n);
                     if (Notification != null) _ = Notification(n.Clone());
                 }
             }
         }
         catch (Exception ex) when (ex is IOException or JsonException or InvalidOperationException or DecoderFallbackException)
-        { reason = "Codex 输出读取失败（" + ex.GetType().Name + "），请刷新重试。"; sr("codex.error", new { message = reason }); return; }
+        { reason = "Codex 输出读取失败（" + ex.GetType().Name + "），请刷新重试。"; emit("codex.error", new { message = reason }); return; }
         finally
         {
             // Pending calls are filtered by owner, so calls already sent to a newer process stay

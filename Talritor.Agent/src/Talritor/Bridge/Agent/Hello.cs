@@ -99,10 +99,10 @@ public static class Hello
             // The proof packs the raw authenticator data, the exact client-data bytes that were
             // hashed, and the signature. Verify is then run on the same bytes the authenticator
             // signed.
-            var head = Marshal.PtrToStructure<AssertionHead>(pointer); var by = "webauthn:" + Convert.ToBase64String(JsonSerializer.SerializeToUtf8Bytes(new { authenticatorData = Convert.ToBase64String(Copy(head.Auth, head.AuthLength)), clientDataJson = Convert.ToBase64String(clientText), signature = Convert.ToBase64String(Copy(head.Signature, head.SignatureLength)) }));
+            var head = Marshal.PtrToStructure<AssertionHead>(pointer); var proof = "webauthn:" + Convert.ToBase64String(JsonSerializer.SerializeToUtf8Bytes(new { authenticatorData = Convert.ToBase64String(Copy(head.Auth, head.AuthLength)), clientDataJson = Convert.ToBase64String(clientText), signature = Convert.ToBase64String(Copy(head.Signature, head.SignatureLength)) }));
             // The assertion is checked here against the stored public key. It is not returned
             // unless that check passes.
-            return BiometricProof.Verify(credential.PublicKey, text, by) ? by : throw new InvalidOperationException("Windows Hello 签名校验失败。");
+            return BiometricProof.Verify(credential.PublicKey, text, proof) ? proof : throw new InvalidOperationException("Windows Hello 签名校验失败。");
         }
         finally { Native.FreeAssertion(pointer); }
     });
@@ -116,8 +116,8 @@ public static class Hello
         {
             var credential = Load(deviceId);
             var assertion = await HelloBrowser.Get(credential.Id, text);
-            var by = "webauthn:" + Convert.ToBase64String(JsonSerializer.SerializeToUtf8Bytes(assertion));
-            return BiometricProof.Verify(credential.PublicKey, text, by) ? by : throw new InvalidOperationException("Windows Hello 签名、来源或挑战校验失败，请重新验证。");
+            var proof = "webauthn:" + Convert.ToBase64String(JsonSerializer.SerializeToUtf8Bytes(assertion));
+            return BiometricProof.Verify(credential.PublicKey, text, proof) ? proof : throw new InvalidOperationException("Windows Hello 签名、来源或挑战校验失败，请重新验证。");
         }
         finally { PromptGate.Release(); }
     }
@@ -222,10 +222,9 @@ public static class HelloBrowser
         cts.CancelAfter(TimeSpan.FromMinutes(2));
         // The port is fixed and exclusive, so a second concurrent flow, or another process holding
         // the port, makes Start throw.
-        var options = new TcpListener(System.Net.IPAddress.Loopback, 27056);
-        options.Server.SetSocketOption(System.Net.Sockets.SocketOptionLevel.Socket, System.Net.Sockets.SocketOptionName.ExclusiveAddressUse, 1);
-        options.Start();
-        var listener = options;
+        var listener = new TcpListener(System.Net.IPAddress.Loopback, 27056);
+        listener.Server.SetSocketOption(System.Net.Sockets.SocketOptionLevel.Socket, System.Net.Sockets.SocketOptionName.ExclusiveAddressUse, 1);
+        listener.Start();
         try
         {
             var port = ((System.Net.IPEndPoint)listener.LocalEndpoint).Port;
@@ -270,13 +269,13 @@ public static class HelloBrowser
                     var need = headerEnd + 4 + length;
                     if (buffer.Length < need) { if (await stream.ReadAsync(one, cts.Token) == 0) break; buffer.WriteByte(one[0]); continue; }
                     var data = buffer.ToArray();
-                    var line0 = header[..header.IndexOf("\r\n", StringComparison.Ordinal)].Split(' ');
+                    var requestLine = header[..header.IndexOf("\r\n", StringComparison.Ordinal)].Split(' ');
                     // Only a POST to the exact intent path, or a GET whose normalized path matches
                     // it, is served. Anything else gets 404 and the loop accepts the next
                     // connection.
-                    if (line0.Length < 2 || !(line0[0].Equals("POST", StringComparison.OrdinalIgnoreCase) && line0[1] == "/" + intentId || line0[0].Equals("GET", StringComparison.OrdinalIgnoreCase) && HelloBrowserIntent.NormalizeStatusPath(line0[1]) == "/" + intentId)) { await Reply(stream, 404, "未知验证请求", cts.Token); break; }
+                    if (requestLine.Length < 2 || !(requestLine[0].Equals("POST", StringComparison.OrdinalIgnoreCase) && requestLine[1] == "/" + intentId || requestLine[0].Equals("GET", StringComparison.OrdinalIgnoreCase) && HelloBrowserIntent.NormalizeStatusPath(requestLine[1]) == "/" + intentId)) { await Reply(stream, 404, "未知验证请求", cts.Token); break; }
                     // A GET only returns the status page. The flow keeps waiting for the POST.
-                    if (line0[0].Equals("GET", StringComparison.OrdinalIgnoreCase)) { await Reply(stream, 200, "请在弹出的 Windows 安全窗口中完成认证。", cts.Token); break; }
+                    if (requestLine[0].Equals("GET", StringComparison.OrdinalIgnoreCase)) { await Reply(stream, 200, "请在弹出的 Windows 安全窗口中完成认证。", cts.Token); break; }
                     // The Origin header must equal the loopback page's own origin, including the
                     // port.
                     if (!header[header.IndexOf("\r\n", StringComparison.Ordinal)..headerEnd].Split("\r\n").Any(x => x.StartsWith("Origin:", StringComparison.OrdinalIgnoreCase) && string.Equals(x[7..].Trim(), "http://callback.example:" + port, StringComparison.OrdinalIgnoreCase))) { await Reply(stream, 403, "验证来源无效", cts.Token); break; }

@@ -117,15 +117,15 @@ public sealed class UsageMonitor
                     var value = Number(w, "usedPercent");
                     if (value is not null) windows.Add(new(limitId, Text(item, "limitName", limitId), kind, Math.Clamp(value.Value, 0, 100), Number(w, "windowDurationMins"), Number(w, "resetsAt")));
                 }
-                var item_credits = Field(item, "credits");
-                if (credits is null && item_credits.ValueKind == JsonValueKind.Object)
-                    credits = new(Field(item_credits, "hasCredits").ValueKind == JsonValueKind.True, Field(item_credits, "unlimited").ValueKind == JsonValueKind.True, Text(item_credits, "balance") is { Length: > 0 } balance ? balance : null);
+                var itemCredits = Field(item, "credits");
+                if (credits is null && itemCredits.ValueKind == JsonValueKind.Object)
+                    credits = new(Field(itemCredits, "hasCredits").ValueKind == JsonValueKind.True, Field(itemCredits, "unlimited").ValueKind == JsonValueKind.True, Text(itemCredits, "balance") is { Length: > 0 } balance ? balance : null);
             }
             if (limits.ValueKind == JsonValueKind.Object) resetCredits = Number(Field(limits, "rateLimitResetCredits"), "availableCount");
             var daily = new List<UsageDay>();
-            var buckets_array = Field(activity, "dailyUsageBuckets");
-            if (buckets_array.ValueKind == JsonValueKind.Array)
-                foreach (var item in buckets_array.EnumerateArray())
+            var dailyBuckets = Field(activity, "dailyUsageBuckets");
+            if (dailyBuckets.ValueKind == JsonValueKind.Array)
+                foreach (var item in dailyBuckets.EnumerateArray())
                 {
                     var date = Text(item, "startDate");
                     if (DateOnly.TryParseExact(date, "yyyy-MM-dd", out _) && Number(item, "tokens") is { } tokens && tokens >= 0) daily.Add(new UsageDay(date, tokens));
