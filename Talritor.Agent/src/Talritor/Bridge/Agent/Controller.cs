@@ -157,7 +157,7 @@ public sealed class Controller
             case "target.select":
                 return await SelectTarget(p);
             case "status":
-                return new { version = "0.2.26", processId = Environment.ProcessId, local = bridge.Status(), running = codex.Running, activeTurns = activeTurns.Count, remoteCount = Interlocked.Read(ref remoteCount), lastRemote = Volatile.Read(ref lastRemote), settings = state.Settings };
+                return new { version = AgentBuild.Version, processId = Environment.ProcessId, local = bridge.Status(), running = codex.Running, activeTurns = activeTurns.Count, remoteCount = Interlocked.Read(ref remoteCount), lastRemote = Volatile.Read(ref lastRemote), settings = state.Settings };
             case "modelProfiles.read":
                 if (!AgentBuild.Collaboration) throw new InvalidOperationException("Model collaboration is disabled in this release.");
                 bridge.RequireUnlocked();
@@ -935,7 +935,7 @@ public sealed class Controller
         await using var source = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.Read);
         // The size must be between 1 byte and 6 MiB (6 * 1024 * 1024 = 6291456), which also makes
         // the int cast below safe.
-        if (source.Length is <= 0 or > 6_291_456) throw new InvalidOperationException("Invalid attachment size.");
+        if (source.Length is <= 0 or > ChatInput.MaxFile) throw new InvalidOperationException("Invalid attachment size.");
         var bytes = new byte[(int)source.Length];
         await source.ReadExactlyAsync(bytes);
         // An attachment's file name is the lowercase hex SHA-256 of its bytes. Re-hashing detects
